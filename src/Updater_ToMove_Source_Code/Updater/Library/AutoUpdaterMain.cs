@@ -1,0 +1,58 @@
+using System;
+using System.Threading.Tasks;
+
+namespace Updater.Library
+{
+    class AutoUpdaterMain
+    {
+        public static async Task<bool> Update(Type type, string resourceNamespace)
+        {            
+            if (!await ConfigManager.LoadConfiguration(type.Assembly, resourceNamespace))
+            {
+                return false;
+            }
+
+            var res = await Downloader.GetVersionFromManifest();
+            if (res == null) // manifest not found or downloadable
+            {
+                res = ConfigManager.GetVersionFromLatestInstalled();
+            }
+
+            string destinationFolder = ConfigManager.GetDestinationFolder(res);
+            if (destinationFolder == null)
+            {
+                return false;
+            }
+            
+            ShortcutManager.CreateShortcutToDesktop(destinationFolder); // creates Executable file that check updates before launching product, plus desktop shortcut
+            if (Launcher.VersionAlreadyExist(destinationFolder))
+            {
+                Logger.Log($"Found existing installation with version {res}, launching...");
+                return Launcher.ExecuteProcess(destinationFolder);
+            }
+
+            var tmpDownloadFile = await Downloader.DownloadZip(res);
+            if (tmpDownloadFile == null)
+            {
+                Logger.Log("Download failed, Press any key to close");
+                Console.ReadLine();
+                return false;
+            }
+            
+            if (!Unpacker.Unzip(tmpDownloadFile, destinationFolder))
+            {
+                Logger.Log("Unzip failed, Press any key to close");
+                Console.ReadLine();
+                return false;
+            }
+
+            ConfigManager.SetLatestVersion(res);
+            
+            ClickOnceUninstaller.Uninstall();
+            PrerequisiteChecker.Check(destinationFolder);
+            Downloader.DeleteOlderVersions(res);
+
+            return Launcher.ExecuteProcess(destinationFolder);
+        }
+    }
+}

@@ -1,0 +1,197 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+
+namespace Updater.Library
+{
+    public class ConfigModel
+    {
+        public string DownloadBaseUrl { get; set; }
+        public string ProductName { get; set; }
+        public string InstallationPath { get; set; }
+        public string UpdaterName { get; set; }
+        public string Branch { get; set; }
+    }
+
+    class ConfigManager
+    {
+        public static ConfigModel Config { get; set; } = null;
+
+        public static string GetManifestUrl()
+        {
+            if (Config == null || string.IsNullOrEmpty(Config.DownloadBaseUrl))
+            {
+                Logger.Log("GetManifestUrl, unable to find configuration");
+                return null;
+            }
+
+            long unixTime = ((DateTimeOffset)DateTime.UtcNow).ToUnixTimeSeconds();
+            return $"{Config.DownloadBaseUrl}{Config.Branch}/manifest.json?date={unixTime}";
+        }
+
+        public static string GetVersionUrl(string version)
+        {
+            if (Config == null || string.IsNullOrEmpty(Config.DownloadBaseUrl))
+            {
+                Logger.Log("GetVersionUrl, unable to find configuration");
+                return null;
+            }
+            return Config.DownloadBaseUrl + Config.Branch + @"/releases/" + Config.ProductName + "_v" + version  + ".zip";
+
+        }
+
+        public static string GetDestinationMainFolder()
+        {
+            if (Config == null)
+            {
+                Logger.Log("GetDestinationFolder: Config not found");
+                return null;
+            }
+
+            return Path.Combine(
+                !string.IsNullOrEmpty(Config.InstallationPath)
+                    ? Config.InstallationPath
+                    : Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                
+                Config.ProductName);
+        }
+
+        public static string GetDestinationFolder(string version)
+        {
+            return Path.Combine(GetDestinationMainFolder(), GetFolderNameFromVersion(version));
+        }
+
+        public static string GetFolderNameFromVersion(string version)
+        {
+            return $"{Config.ProductName}_v{version}";
+        }
+
+        public static string GetCurrentVersionFileFullname(string destinationFolder)
+        {
+            return Path.Combine(destinationFolder, ConstStrings.CurrentVersionFileName);
+        }
+
+        public static async Task<bool> LoadConfiguration(Assembly assembly, string resourceNamespace)
+        {
+            try
+            {
+                string json;
+                using (Stream stream = assembly.GetManifestResourceStream(resourceNamespace))                
+                using (StreamReader reader = new StreamReader(stream))
+                {
+                    json = await reader.ReadToEndAsync();
+                }
+
+                Config = GetConfigFromJson(json);
+
+                Logger.Log("////////////////////////////////////////////////////");
+                Logger.Log("               " + Config.ProductName + "                ");
+                Logger.Log("////////////////////////////////////////////////////");
+                Logger.Log("");
+                Logger.Log("Loading configuration...");
+            }
+            catch (Exception e)
+            {
+                Logger.Log($"LoadConfiguration exception {e.Message}");
+                return false;
+            }
+
+            return true;
+        }
+        
+        public static string GetVersionFromLatestInstalled()
+        {
+            // getting installed version            
+            string lastVersionFile = ConfigManager.GetCurrentVersionFileFullname(GetDestinationMainFolder());
+            if (!File.Exists(lastVersionFile))
+            {
+                return null;
+            }
+            var latestVersionJson = File.ReadAllText(lastVersionFile);
+            var latestInstalledVersion = GetSingleJsonValue(latestVersionJson, ConstStrings.CurrentVersion);          
+            return latestInstalledVersion ?? null;
+        }
+        
+        private static ConfigModel GetConfigFromJson(string res)
+        {
+            if (string.IsNullOrEmpty(res))
+            {
+                return null;
+            }
+
+            var DownloadBaseUrl = GetSingleJsonValue(res, ConstStrings.ConfigJsonDownloadBaseUrl);            
+            var installationPath = GetSingleJsonValue(res, ConstStrings.ConfigJsonInstallationPath);
+            var productName = GetSingleJsonValue(res, ConstStrings.ConfigJsonProductName);
+            var UpdaterName = GetSingleJsonValue(res, ConstStrings.ConfigJsonUpdaterName);
+            var Branch = GetSingleJsonValue(res, ConstStrings.ConfigJsonBranchName);
+
+            if (string.IsNullOrEmpty(DownloadBaseUrl) || string.IsNullOrEmpty(productName) || string.IsNullOrEmpty(UpdaterName) || string.IsNullOrEmpty(Branch))
+            {
+                Logger.Log("Unable to load configuration");
+                return null;
+            }
+
+            return new ConfigModel()
+            {
+                DownloadBaseUrl = DownloadBaseUrl,
+                InstallationPath = installationPath,
+                ProductName = productName,
+                UpdaterName = UpdaterName,
+                Branch = Branch
+            };
+
+        }
+
+        private static string GetSingleJsonValue(string json, string variable)
+        {
+            if (string.IsNullOrEmpty(json))
+            {
+                return null;
+            }
+            
+            string regPattern = $"\"{variable}\"\\s*:\\s*\"([^\"]+)\"";
+            var matches = Regex.Match(json, regPattern);
+            return matches.Groups[1].Value;
+        }
+
+        internal static void SetLatestVersion(string version)
+        {
+            var fileFullname = GetCurrentVersionFileFullname(GetDestinationMainFolder());
+            
+            try
+            {
+                string json = $"{{\r\n    \"{ConstStrings.CurrentVersion}\":  \"{version}\"\r\n}}\r\n";
+                if (File.Exists(fileFullname))
+                {
+                    File.Delete(fileFullname);
+                }
+                File.WriteAllText(fileFullname, json);
+                                
+            }
+            catch (Exception e)
+            {
+                Logger.Log($"SetLatestVersion exception {e.Message}");
+            }
+
+            // Adding permission to update file to everyone
+            try
+            {
+                FileSecurity fileSecurity = new FileSecurity();
+                FileSystemAccessRule rule = new FileSystemAccessRule(
+                    new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                    FileSystemRights.FullControl,
+                    AccessControlType.Allow);
+                fileSecurity.AddAccessRule(rule);
+                File.SetAccessControl(fileFullname, fileSecurity);
+            }
+            catch (Exception e)
+            {
+                Logger.Log($"Setting permissions for file {fileFullname}  exception {e.Message}");
+            }
+        }
+    }
+}
