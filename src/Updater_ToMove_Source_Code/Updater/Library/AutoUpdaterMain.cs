@@ -47,6 +47,7 @@ namespace Updater.Library
             }
 
             ConfigManager.SetLatestVersion(res);
+            ShortcutManager.CreateShortcutToDesktop(destinationFolder); // the launcher and icon exist only now
             
             ClickOnceUninstaller.Uninstall();
             PrerequisiteChecker.Check(destinationFolder);
