@@ -42,7 +42,7 @@ namespace Updater.Tests
 
         private static string VersionFolder(string version) => Path.Combine(MainFolder, "Product_v" + version);
 
-        private void Serve(string version, string prerequisites = "Set-Content \"$PSScriptRoot/prerequisites.log\" ran")
+        private void Serve(string version)
         {
             var releases = Path.Combine(_served, "main", "releases");
             Directory.CreateDirectory(releases);
@@ -57,7 +57,7 @@ namespace Updater.Tests
                 archive.CreateEntry("favicon.ico");
                 using (var script = new StreamWriter(archive.CreateEntry("install_prerequisites.ps1").Open()))
                 {
-                    script.Write(prerequisites);
+                    script.Write("Set-Content \"$PSScriptRoot/prerequisites.log\" ran");
                 }
             }
 
