@@ -157,9 +157,13 @@ namespace Updater.Tests
         }
 
         [Fact]
-        public async Task WithoutServerTheRecordedVersionStarts()
+        public async Task WithoutServerOrManifestVersionTheRecordedVersionStarts()
         {
             await Install("1.0");
+            File.WriteAllText(Path.Combine(_served, "main", "manifest.json"), "{ \"name\": \"Product\" }");
+
+            Assert.True(await Update());
+            AssertStarted("1.0");
             _server.Close();
 
             Assert.True(await Update());

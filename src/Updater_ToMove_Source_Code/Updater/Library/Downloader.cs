@@ -55,7 +55,8 @@ namespace Updater.Library
 
         private static string GetVersionFromJson(string res)
         {
-            return Regex.Match(res, jsonFindRegex).Groups[1].Value;
+            var match = Regex.Match(res, jsonFindRegex);
+            return match.Success ? match.Groups[1].Value : null;
         }
 
         public static async Task<string> DownloadZip(string version)
