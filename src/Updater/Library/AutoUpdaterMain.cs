@@ -12,13 +12,13 @@ namespace Updater.Library
                 return false;
             }
 
-            var res = await Downloader.GetVersionFromManifest();
-            if (res == null) // manifest not found or downloadable
+            var version = await Downloader.GetVersionFromManifest();
+            if (version == null) // manifest not found or downloadable
             {
-                res = ConfigManager.GetVersionFromLatestInstalled();
+                version = ConfigManager.GetVersionFromLatestInstalled();
             }
 
-            string destinationFolder = ConfigManager.GetDestinationFolder(res);
+            string destinationFolder = ConfigManager.GetDestinationFolder(version);
             if (destinationFolder == null)
             {
                 return false;
@@ -27,11 +27,11 @@ namespace Updater.Library
             ShortcutManager.CreateShortcutToDesktop(destinationFolder); // creates Executable file that check updates before launching product, plus desktop shortcut
             if (Launcher.VersionAlreadyExist(destinationFolder))
             {
-                Logger.Log($"Found existing installation with version {res}, launching...");
+                Logger.Log($"Found existing installation with version {version}, launching...");
                 return Launcher.ExecuteProcess(destinationFolder);
             }
 
-            var tmpDownloadFile = await Downloader.DownloadZip(res);
+            var tmpDownloadFile = await Downloader.DownloadZip(version);
             if (tmpDownloadFile == null)
             {
                 Logger.Log("Download failed, Press any key to close");
@@ -46,12 +46,12 @@ namespace Updater.Library
                 return false;
             }
 
-            ConfigManager.SetLatestVersion(res);
+            ConfigManager.SetLatestVersion(version);
             ShortcutManager.CreateShortcutToDesktop(destinationFolder); // the launcher and icon exist only now
             
             ClickOnceUninstaller.Uninstall();
             PrerequisiteChecker.Check(destinationFolder);
-            Downloader.DeleteOlderVersions(res);
+            Downloader.DeleteOlderVersions(version);
 
             return Launcher.ExecuteProcess(destinationFolder);
         }

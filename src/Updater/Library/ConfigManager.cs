@@ -116,20 +116,20 @@ namespace Updater.Library
             return latestInstalledVersion ?? null;
         }
         
-        private static ConfigModel GetConfigFromJson(string res)
+        private static ConfigModel GetConfigFromJson(string json)
         {
-            if (string.IsNullOrEmpty(res))
+            if (string.IsNullOrEmpty(json))
             {
                 return null;
             }
 
-            var DownloadBaseUrl = GetSingleJsonValue(res, ConstStrings.ConfigJsonDownloadBaseUrl);            
-            var installationPath = GetSingleJsonValue(res, ConstStrings.ConfigJsonInstallationPath);
-            var productName = GetSingleJsonValue(res, ConstStrings.ConfigJsonProductName);
-            var UpdaterName = GetSingleJsonValue(res, ConstStrings.ConfigJsonUpdaterName);
-            var Branch = GetSingleJsonValue(res, ConstStrings.ConfigJsonBranchName);
+            var downloadBaseUrl = GetSingleJsonValue(json, ConstStrings.ConfigJsonDownloadBaseUrl);            
+            var installationPath = GetSingleJsonValue(json, ConstStrings.ConfigJsonInstallationPath);
+            var productName = GetSingleJsonValue(json, ConstStrings.ConfigJsonProductName);
+            var updaterName = GetSingleJsonValue(json, ConstStrings.ConfigJsonUpdaterName);
+            var branch = GetSingleJsonValue(json, ConstStrings.ConfigJsonBranchName);
 
-            if (string.IsNullOrEmpty(DownloadBaseUrl) || string.IsNullOrEmpty(productName) || string.IsNullOrEmpty(UpdaterName) || string.IsNullOrEmpty(Branch))
+            if (string.IsNullOrEmpty(downloadBaseUrl) || string.IsNullOrEmpty(productName) || string.IsNullOrEmpty(updaterName) || string.IsNullOrEmpty(branch))
             {
                 Logger.Log("Unable to load configuration");
                 return null;
@@ -137,11 +137,11 @@ namespace Updater.Library
 
             return new ConfigModel()
             {
-                DownloadBaseUrl = DownloadBaseUrl,
+                DownloadBaseUrl = downloadBaseUrl,
                 InstallationPath = installationPath,
                 ProductName = productName,
-                UpdaterName = UpdaterName,
-                Branch = Branch
+                UpdaterName = updaterName,
+                Branch = branch
             };
 
         }
@@ -154,8 +154,8 @@ namespace Updater.Library
             }
             
             string regPattern = $"\"{variable}\"\\s*:\\s*\"([^\"]+)\"";
-            var matches = Regex.Match(json, regPattern);
-            return matches.Groups[1].Value;
+            var match = Regex.Match(json, regPattern);
+            return match.Groups[1].Value;
         }
 
         internal static void SetLatestVersion(string version)

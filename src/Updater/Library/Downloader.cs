@@ -53,9 +53,9 @@ namespace Updater.Library
             }
         }
 
-        private static string GetVersionFromJson(string res)
+        private static string GetVersionFromJson(string json)
         {
-            var match = Regex.Match(res, jsonFindRegex);
+            var match = Regex.Match(json, jsonFindRegex);
             return match.Success ? match.Groups[1].Value : null;
         }
 
@@ -92,12 +92,12 @@ namespace Updater.Library
         {
             string versionFolder = ConfigManager.GetDestinationFolder(version);            
             
-            var availableFolder = Directory.EnumerateDirectories(ConfigManager.GetDestinationMainFolder()).Where((c) =>
+            var olderVersionFolders = Directory.EnumerateDirectories(ConfigManager.GetDestinationMainFolder()).Where((c) =>
                 {
                     return string.Compare(versionFolder, c, StringComparison.InvariantCultureIgnoreCase) != 0;
                 });
 
-            if (availableFolder.Count() <= 0)
+            if (olderVersionFolders.Count() <= 0)
             {
                 Logger.Log("No older version found");
                 return true;
@@ -105,7 +105,7 @@ namespace Updater.Library
             
             Logger.Log("Cleaning older versions");
 
-            foreach (string folder in availableFolder)
+            foreach (string folder in olderVersionFolders)
             {
                 DeleteFolder(folder);
             }
