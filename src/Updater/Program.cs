@@ -6,7 +6,7 @@ namespace Updater
     {        
         static void Main(string[] args)
         {
-            var res = AutoUpdaterMain.Update(typeof(Program), "Updater.Config.json").Result;
+            AutoUpdaterMain.Update(typeof(Program), "Updater.Config.json").Wait();
         }
     }
 }

@@ -112,8 +112,7 @@ namespace Updater.Library
                 return null;
             }
             var latestVersionJson = File.ReadAllText(lastVersionFile);
-            var latestInstalledVersion = GetSingleJsonValue(latestVersionJson, ConstStrings.CurrentVersion);          
-            return latestInstalledVersion ?? null;
+            return GetSingleJsonValue(latestVersionJson, ConstStrings.CurrentVersion);
         }
         
         private static ConfigModel GetConfigFromJson(string json)

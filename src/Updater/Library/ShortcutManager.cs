@@ -12,7 +12,6 @@ namespace Updater.Library
             string executableFile = CreateLauncherFile(destinationFolder);
             
             var shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), ConfigManager.Config.ProductName + ".lnk");
-            var targetPath = Path.Combine(destinationFolder, ConfigManager.Config.ProductName + ".exe");
             var iconFile = Path.Combine(ConfigManager.GetDestinationMainFolder(), "favicon.ico");
 
             var shell = new WshShell();
