@@ -17,7 +17,7 @@ namespace Updater.Library
                 return false;
             }
 
-            var executableFile = Path.Combine(destinationFolder, ConfigManager.Config.ProductName + ".exe");
+            var executableFile = Path.Combine(destinationFolder, ConfigManager.Config.ProductName + ConstStrings.ExeExtension);
 
             if (!File.Exists(executableFile))
             {

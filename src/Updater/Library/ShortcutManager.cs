@@ -11,7 +11,7 @@ namespace Updater.Library
         {
             string executableFile = CreateLauncherFile(destinationFolder);
             
-            var shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), ConfigManager.Config.ProductName + ".lnk");
+            var shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), ConfigManager.Config.ProductName + ConstStrings.LnkExtension);
             var iconFile = Path.Combine(ConfigManager.GetDestinationMainFolder(), "favicon.ico");
 
             var shell = new WshShell();
